@@ -108,8 +108,8 @@ namespace AuraHueInterface
 
         }
         /// <summary>
-        /// Reuses the key stored for this IP without pairing. An IP with no stored entry throws
-        /// inside the task and ends up here as false.
+        /// Reuses the key stored for this IP without pairing. An IP with no stored entry returns
+        /// false.
         /// </summary>
         public bool HueConnectDirect(string ip)
         {

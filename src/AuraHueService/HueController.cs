@@ -344,11 +344,15 @@ namespace AuraHueService
 
             m_status = HueStatus.HUE_STATUS_HASKEY;
             GetApiKey(ip);
-            // Reads from the stored keys rather than the scan results. An IP never stored throws
-            // here, before any await.
-            string apiKey = m_bridgeDb[ip];
-            if (apiKey == string.Empty)
-                return false;;
+            // Reads from the stored keys rather than the scan results. An IP never stored has no
+            // key, and so disconnects as an authentication failure.
+            string apiKey;
+            if (!m_bridgeDb.TryGetValue(ip, out apiKey) || apiKey == string.Empty)
+            {
+                m_status = HueStatus.DISCONNECTED;
+                m_disconReason = DisconnectReason.AUTH_FAILED;
+                return false;
+            }
 
             
 

@@ -162,7 +162,13 @@ namespace AuraHueInterface.Tests
         [Fact]
         public void ConnectDirect_FailsWithoutAKey_OrWithAKeyTheBridgeRefuses()
         {
-            Assert.False(new AuraHue().HueConnectDirect(Ip));
+            AuraHue scanned = new AuraHue();
+            Assert.False(scanned.HueConnectDirect(Ip));
+            // A scanned bridge with no stored key disconnects as an authentication failure.
+            scanned.RefrshHueBridge();
+            Assert.False(scanned.HueConnectDirect(Ip));
+            Assert.Equal(0, scanned.GetHueStatus());
+            Assert.Equal(2, scanned.GetDisconnectReason());
             Connected();
             // A new stand-in has forgotten the key, as a reset bridge does.
             m_bridge.Stop();
