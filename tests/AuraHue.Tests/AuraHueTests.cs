@@ -162,18 +162,18 @@ namespace AuraHueInterface.Tests
         [Fact]
         public void ConnectDirect_FailsWithoutAKey_OrWithAKeyTheBridgeRefuses()
         {
-            AuraHue scanned = new AuraHue();
-            Assert.False(scanned.HueConnectDirect(Ip));
+            AuraHue aura = new AuraHue();
+            Assert.False(aura.HueConnectDirect(Ip));
             // A scanned bridge with no stored key disconnects as an authentication failure.
-            scanned.RefrshHueBridge();
-            Assert.False(scanned.HueConnectDirect(Ip));
-            Assert.Equal(0, scanned.GetHueStatus());
-            Assert.Equal(2, scanned.GetDisconnectReason());
+            aura.RefrshHueBridge();
+            Assert.False(aura.HueConnectDirect(Ip));
+            Assert.Equal(0, aura.GetHueStatus());
+            Assert.Equal(2, aura.GetDisconnectReason());
             Connected();
             // A new stand-in has forgotten the key, as a reset bridge does.
             m_bridge.Stop();
             m_bridge = StartBridge();
-            AuraHue aura = new AuraHue();
+            aura = new AuraHue();
             Assert.False(aura.HueConnectDirect(Ip));
             Assert.Equal(0, aura.GetHueStatus());
             Assert.Equal(2, aura.GetDisconnectReason());
