@@ -708,7 +708,8 @@ namespace AuraHueService
                 m_dummyTicked = true;
                 return;
             }
-            if (m_effect != null)
+            // Steps only while connected, as SyncFrame does; a reconnect resumes the effect.
+            if (m_hueClient != null && m_effect != null)
             {
                 m_effect.timerhook_100ms();
             }

@@ -183,10 +183,14 @@ namespace AuraHueInterface.Tests
         public void Disconnect_ThenColourCallsRefuse()
         {
             AuraHue aura = Connected();
+            aura.SetBrightness(100);
+            aura.SetHueMode(2);
             Assert.True(aura.HueDisconnect());
             Assert.Equal(0, aura.GetHueStatus());
             Assert.Equal(3, aura.GetDisconnectReason());
             Assert.False(aura.SetHueRGB(255, 0, 0));
+            // Breathing sends no more fades once disconnected.
+            Assert.Equal(100, NextBrightness(100));
             // HUE_REASON_WRONGIP is reported as 0.
             aura.HueNeedPushButton(NotScannedIp);
             Assert.Equal(0, aura.GetDisconnectReason());
