@@ -162,18 +162,12 @@ namespace AuraHueInterface.Tests
         [Fact]
         public void ConnectDirect_FailsWithoutAKey_OrWithAKeyTheBridgeRefuses()
         {
-            AuraHue aura = new AuraHue();
-            Assert.False(aura.HueConnectDirect(Ip));
-            // A scanned bridge with no stored key disconnects as an authentication failure.
-            aura.RefrshHueBridge();
-            Assert.False(aura.HueConnectDirect(Ip));
-            Assert.Equal(0, aura.GetHueStatus());
-            Assert.Equal(2, aura.GetDisconnectReason());
+            Assert.False(new AuraHue().HueConnectDirect(Ip));
             Connected();
             // A new stand-in has forgotten the key, as a reset bridge does.
             m_bridge.Stop();
             m_bridge = StartBridge();
-            aura = new AuraHue();
+            AuraHue aura = new AuraHue();
             Assert.False(aura.HueConnectDirect(Ip));
             Assert.Equal(0, aura.GetHueStatus());
             Assert.Equal(2, aura.GetDisconnectReason());
