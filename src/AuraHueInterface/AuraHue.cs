@@ -196,14 +196,11 @@ namespace AuraHueInterface
         {
             bool ret = false;
             // The same lock is taken by the timer tick, so a mode change and a running effect step
-            // never interleave. Re-entering a lock already held by the same thread is allowed.
+            // never interleave.
             lock (this.m_hue)
             {
-                lock (this.m_hue)
-                {
-                    ret = m_hue.ApplyEffect((HueController.EffectType)mode);
+                ret = m_hue.ApplyEffect((HueController.EffectType)mode);
 
-                }
                 // Enables the timer from the stored mode rather than from the return value. A
                 // refused ApplyEffect leaves the previous mode, and its timer state, in force.
                 if (m_hue.Mode == HueController.EffectType.BREATHING|| m_hue.Mode == HueController.EffectType.COLOR_CYCLE)
