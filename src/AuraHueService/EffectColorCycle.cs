@@ -42,7 +42,7 @@ namespace AuraHueService
             int iangle = input.hue / 60;
             // The fractional position inside the 60-degree sector. For example hue 90 gives sector
             // 1 with fraction 0.5.
-            float fangle = (float)(rangle - iangle);
+            float fangle = rangle - iangle;
 
             float p1 = input.val * (1 - input.sat);
             float p2 = input.val * (1 - fangle * input.sat);
@@ -97,7 +97,7 @@ namespace AuraHueService
         {
             // Maps the caller's frame onto the 80-tick cycle. For example frame 100 gives
             // (int)31.25 = 31.
-            m_counter = (int)((double)frame * 31.25 / 100);
+            m_counter = (int)(frame * 31.25 / 100);
         }
         public override void timerhook_100ms() {
            
@@ -124,13 +124,13 @@ namespace AuraHueService
                 // degrees, and counter 76 gives (80 % 80) = 0 degrees, so the value always stays
                 // below 360.
                 input.hue = ((m_counter +4)% 80) * 360 / 80;
-                input.sat = (float)1;
-                input.val = (float)0.69803921;
+                input.sat = 1f;
+                input.val = 0.69803921f;
 
 
                 RGB ret = RgbFromHsv(input);
                 LightCommand cmd = new LightCommand();
-                cmd.SetColor(new RGBColor((double)ret.r, (double)ret.g, (double)ret.b), "LCT001");
+                cmd.SetColor(new RGBColor(ret.r, ret.g, ret.b), "LCT001");
                 m_client.SendCommandAsync(cmd);
 
             }
