@@ -167,16 +167,13 @@ namespace AuraHueService
 
         private String RemovePort(string ip)
         {
-            int I = ip.IndexOf(":");
-            if (I > 0)
-                return ip.Remove(I);
+            int colon = ip.IndexOf(":");
+            if (colon > 0)
+                return ip.Remove(colon);
             return ip;
 
         }
-        /// <summary>
-        /// The parameter hides the class constant. Callers pass REG_ROOT explicitly.
-        /// </summary>
-        public void SaveToRegistry(string REG_ROOT)
+        public void SaveToRegistry(string keyName)
         {
            
             string [] iplist = new String[m_bridgeDb.Count];
@@ -194,8 +191,8 @@ namespace AuraHueService
                 idx++;
             }
 
-            Registry.SetValue(REG_ROOT, "IpList", iplist);
-            Registry.SetValue(REG_ROOT, "KeyList", keyList);
+            Registry.SetValue(keyName, "IpList", iplist);
+            Registry.SetValue(keyName, "KeyList", keyList);
 
         }
 
