@@ -288,8 +288,6 @@ namespace AuraHueService
         /// </summary>
         private void GetApiKey(string selectIp)
         {
-            string apiKey = string.Empty;
-
             try
             {
                 if (m_bridgeAvail[selectIp] != string.Empty)
@@ -675,7 +673,7 @@ namespace AuraHueService
                     m_effect = new EffectBreathing(m_hueClient);
                     // Makes the next tick a no-op, so the first breathing step runs one tick after
                     // the effect is created.
-                    m_dummyTicked = (false);
+                    m_dummyTicked = false;
                     break;
                 case EffectType.COLOR_CYCLE:
                     m_effect = null;
